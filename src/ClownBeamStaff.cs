@@ -242,7 +242,7 @@ namespace Lorrato.RepoMoreStaffs
             Vector3 laserEndOrigin = origin;
             // The beam starts 0.18 ahead of the spawn point unless something blocks that gap. In
             // that case it starts at the spawn point itself.
-            if (!Physics.Raycast(origin, safeDirection, 0.18f, SemiFunc.LayerMaskGetVisionObstruct()))
+            if (!UnityEngine.Physics.Raycast(origin, safeDirection, 0.18f, SemiFunc.LayerMaskGetVisionObstruct()))
                 laserEndOrigin = origin + safeDirection * 0.18f;
 
             float maxRange = StaffRules.BeamRange(Plugin.BeamRange != null ? Plugin.BeamRange.Value : 15f);
@@ -250,7 +250,7 @@ namespace Lorrato.RepoMoreStaffs
             // units past the start.
             Vector3 end = laserEndOrigin + safeDirection * maxRange;
             bool hitting = false;
-            if (Physics.Raycast(laserEndOrigin, safeDirection, out RaycastHit raycastHit, maxRange, SemiFunc.LayerMaskGetVisionObstruct()))
+            if (UnityEngine.Physics.Raycast(laserEndOrigin, safeDirection, out RaycastHit raycastHit, maxRange, SemiFunc.LayerMaskGetVisionObstruct()))
             {
                 end = raycastHit.point;
                 hitting = true;
