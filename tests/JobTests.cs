@@ -43,6 +43,11 @@ public class JobTests : HostedTest
         Assert.StartsWith("Ready", StaffAssets.Status);
         Assert.Same(item, StatsManager.instance.itemDictionary[item.name]);
         Assert.Equal((9200f, 11500f), (item.value.valueMin, item.value.valueMax));
+        GameObject template = StaffAssets.Templates[StaffKind.ClownBeam];
+        Assert.Null(template.GetComponent<ItemStaffTorque>());
+        Assert.Null(template.GetComponentInChildren<PhysGrabObjectCollider>(true));
+        Assert.NotNull(template.GetComponent<ClownBeamStaff>().semiLaser);
+        Assert.Equal(new Color(1f, 0f, 0f, 1f), template.GetComponentInChildren<Light>(true).color);
 
         Object.DestroyImmediate(StatsManager.instance);
         Game.gameObject.AddComponent<StatsManager>();
