@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using UnityEngine;
 
 namespace Lorrato.RepoMoreStaffs;
 
@@ -29,8 +30,8 @@ public static class StaffProtocol
             if (state == null || state.StaffId <= 0 || !Enum.IsDefined(typeof(StaffKind), state.Kind) ||
                 !Enum.IsDefined(typeof(MoreStaffBase.StaffState), state.State) ||
                 !(state.Battery >= 0f && state.Battery <= 100f) || !(state.RemainingBeamTime >= 0f && state.RemainingBeamTime <= 10f) ||
-                !StaffRules.Finite(state.OriginX) || !StaffRules.Finite(state.OriginY) || !StaffRules.Finite(state.OriginZ) ||
-                !StaffRules.Finite(state.EndX) || !StaffRules.Finite(state.EndY) || !StaffRules.Finite(state.EndZ))
+                !NativeAccess.Finite(new Vector3(state.OriginX, state.OriginY, state.OriginZ)) ||
+                !NativeAccess.Finite(new Vector3(state.EndX, state.EndY, state.EndZ)))
             {
                 return false;
             }
