@@ -74,7 +74,8 @@ Console.WriteLine($"   the beam lasted {Time.time - started:F2} s");
 Run(staff, () => staff.CurrentState == MoreStaffBase.StaffState.Grabbed);
 battery = staff.Battery.batteryLife;
 staff.Toggle.toggleState = !staff.Toggle.toggleState;
-Run(staff, () => Time.time > started + 5f);
+float flipped = Time.time;
+Run(staff, () => Time.time > Math.Max(started + 5f, flipped + 1f));
 Console.WriteLine($"   toggle flipped while not loaded: denied, state {staff.CurrentState}, beam firing: {staff.IsBeamActive}, battery {battery} -> {staff.Battery.batteryLife}");
 
 // 5. Multiplayer: the master client fires a staff spawned through Photon, then this player becomes a client.
