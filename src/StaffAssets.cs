@@ -576,12 +576,18 @@ public static class StaffAssets
         attributes.icon = null;
         ApplyLocalization(attributes, kind);
         // The restore actions run in the finally block, so the stats are put back even when
-        // RegisterItem throws.
+        // RegisterItem throws. A failed registration destroys the clone, so a retry leaves no
+        // orphan under the holder.
         List<Action> restoreOtherStats = PreserveExistingStats(item.name);
         PrefabRef prefab;
         try
         {
             prefab = Items.RegisterItem(attributes);
+        }
+        catch
+        {
+            UnityEngine.Object.Destroy(staff);
+            throw;
         }
         finally
         {
@@ -592,6 +598,7 @@ public static class StaffAssets
         }
         if (prefab == null)
         {
+            UnityEngine.Object.Destroy(staff);
             throw new InvalidOperationException("Cannot register " + staff.name);
         }
 
