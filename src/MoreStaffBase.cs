@@ -871,12 +871,12 @@ namespace Lorrato.RepoMoreStaffs
                 return;
             }
 
-            float step = 0.025f;
-            float steps = 10f;
-            float speed = 8f;
+            float amplitude = 0.025f;
+            float frequency = 10f;
+            float stepsPerSecond = 8f;
             // Floor quantises time into 1/8 s steps, so the arrow jumps rather than slides. At t =
             // 0.3 s the step is 0.25, and sin(2.5) ≈ 0.6 gives an offset of about 0.015.
-            float offset = Mathf.Sin(Mathf.Floor(Time.time * speed) / speed * steps) * step;
+            float offset = Mathf.Sin(Mathf.Floor(Time.time * stepsPerSecond) / stepsPerSecond * frequency) * amplitude;
             screenArrow.localPosition = new Vector3(0f, offset, 0f);
         }
 
@@ -917,10 +917,10 @@ namespace Lorrato.RepoMoreStaffs
             // Only direct children are updated; deeper descendants keep their authored rate.
             foreach (Transform child in chargeUpParticles.transform)
             {
-                ParticleSystem para = child.GetComponent<ParticleSystem>();
-                if (para != null)
+                ParticleSystem childParticles = child.GetComponent<ParticleSystem>();
+                if (childParticles != null)
                 {
-                    ParticleSystem.EmissionModule childEmission = para.emission;
+                    ParticleSystem.EmissionModule childEmission = childParticles.emission;
                     childEmission.rateOverTime = baseRate;
                 }
             }
@@ -1142,12 +1142,12 @@ namespace Lorrato.RepoMoreStaffs
             // The two choir layers cross-fade with pitch. Choir 1 fades in from 0 to -15 degrees
             // and back out from -15 to -40; choir 2 grows from -15 to -40. At -30, choir 1 plays
             // at 0.4 and choir 2 at 0.6.
-            float rawCvolume = Mathf.InverseLerp(0f, -15f, CameraPitch);
-            float invCvolume = Mathf.InverseLerp(-15f, -40f, CameraPitch);
+            float choirFadeIn = Mathf.InverseLerp(0f, -15f, CameraPitch);
+            float choirCrossFade = Mathf.InverseLerp(-15f, -40f, CameraPitch);
             float pitch02 = choirLocked ? 1f : Mathf.Lerp(0.75f, 1f, choirSecondProgress);
             float pitch01 = choirLocked ? 1f : Mathf.Lerp(0.75f, 1f, choirProgress);
-            float volume01 = rawCvolume * (1f - invCvolume);
-            float volume02 = invCvolume;
+            float volume01 = choirFadeIn * (1f - choirCrossFade);
+            float volume02 = choirCrossFade;
 
             // The last values are kept so that release, disable or destroy fade the loops out at
             // the pitch and volume they last had.
@@ -1165,9 +1165,9 @@ namespace Lorrato.RepoMoreStaffs
         {
             // The loop plays only in Grabbed. It stops as Charging begins, where the one-shot
             // chargeUpSound plays instead.
-            bool charging = currentState == StaffState.Grabbed;
+            bool windingUp = currentState == StaffState.Grabbed;
             float power = IsBroken ? 0f : Mathf.Clamp01(StaffRules.LookUpProgress(CameraPitch, activationThreshold));
-            chargeUpSoundLoop?.PlayLoop(charging, 2f, 1f, 1f, power);
+            chargeUpSoundLoop?.PlayLoop(windingUp, 2f, 1f, 1f, power);
         }
 
         // Switches from the high to the low loop once the loaded staff is lowered.
@@ -1264,7 +1264,7 @@ namespace Lorrato.RepoMoreStaffs
             // The UI keeps its normal colour while loaded, casting or in an active spell, for 0.5
             // s after a cast, and while the battery is empty. batteryTimer only counts down while
             // this client holds the staff.
-            bool keepTimer = currentState == StaffState.Loaded ||
+            bool keepNormalColor = currentState == StaffState.Loaded ||
                              currentState == StaffState.Casting ||
                              currentState == StaffState.ActiveSpell ||
                              batteryTimer > 0f ||
@@ -1275,7 +1275,7 @@ namespace Lorrato.RepoMoreStaffs
                 batteryTimer -= Time.deltaTime;
             }
 
-            if (!keepTimer)
+            if (!keepNormalColor)
             {
                 BatteryUI.instance.OverrideColor(Color.grey, 0.3f);
             }
