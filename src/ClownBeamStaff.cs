@@ -216,8 +216,7 @@ namespace Lorrato.RepoMoreStaffs
                 // When the staff is not held, the push is 420 * fixedDeltaTime. At a 0.02 s step
                 // that is 8.4, against 12 while held.
                 const float maxItemDragAccel = 420f;
-                float delta = Time.fixedDeltaTime;
-                physGrabObject.rb.AddForce(-lastBeamDir * (maxItemDragAccel * delta), ForceMode.Force);
+                physGrabObject.rb.AddForce(-lastBeamDir * (maxItemDragAccel * Time.fixedDeltaTime), ForceMode.Force);
             }
         }
 
@@ -239,25 +238,25 @@ namespace Lorrato.RepoMoreStaffs
             // drawn by SemiLaser in world space.
             Vector3 safeDirection = direction.sqrMagnitude > 0.0001f ? direction.normalized : Vector3.forward;
             Vector3 origin = SpawnOrigin;
-            Vector3 laserEndOrigin = origin;
+            Vector3 beamStart = origin;
             // The beam starts 0.18 ahead of the spawn point unless something blocks that gap. In
             // that case it starts at the spawn point itself.
             if (!UnityEngine.Physics.Raycast(origin, safeDirection, 0.18f, SemiFunc.LayerMaskGetVisionObstruct()))
-                laserEndOrigin = origin + safeDirection * 0.18f;
+                beamStart = origin + safeDirection * 0.18f;
 
             float maxRange = StaffRules.BeamRange(Plugin.BeamRange != null ? Plugin.BeamRange.Value : 15f);
             // With no hit, the beam ends at full range. For example, a range of 15 ends it 15
             // units past the start.
-            Vector3 end = laserEndOrigin + safeDirection * maxRange;
+            Vector3 end = beamStart + safeDirection * maxRange;
             bool hitting = false;
-            if (UnityEngine.Physics.Raycast(laserEndOrigin, safeDirection, out RaycastHit raycastHit, maxRange, SemiFunc.LayerMaskGetVisionObstruct()))
+            if (UnityEngine.Physics.Raycast(beamStart, safeDirection, out RaycastHit raycastHit, maxRange, SemiFunc.LayerMaskGetVisionObstruct()))
             {
                 end = raycastHit.point;
                 hitting = true;
             }
 
-            semiLaser.LaserActive(laserEndOrigin, end, hitting, 3f, 6f, 2f);
-            lastBeamOrigin = laserEndOrigin;
+            semiLaser.LaserActive(beamStart, end, hitting, 3f, 6f, 2f);
+            lastBeamOrigin = beamStart;
             lastBeamEnd = end;
             lastBeamHitting = hitting;
             lastBeamDir = safeDirection;
