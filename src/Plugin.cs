@@ -36,7 +36,7 @@ namespace Lorrato.RepoMoreStaffs
             patches.PatchAll(typeof(Plugin).Assembly);
             StaffNetwork.Initialize();
             SceneManager.sceneLoaded += OnSceneLoaded;
-            base.Logger.LogInfo("Repo More Staffs loaded; Clown Beam Staff registered when catalog initializes.");
+            Logger.LogInfo("Repo More Staffs loaded; Clown Beam Staff registered when catalog initializes.");
         }
 
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)

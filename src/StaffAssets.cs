@@ -106,7 +106,7 @@ public static class StaffAssets
             }
         }
 
-        // 光学兵器フォールバック
+        // Fallback: the laser gun item's beam.
         GameObject? secondary = Resources.Load<GameObject>(FallbackLaserItemPath);
         if (secondary != null)
         {
@@ -313,13 +313,11 @@ public static class StaffAssets
                 continue;
             }
 
-            string name = ResolveName(pair.Key);
-            string desc = ResolveDescription(pair.Key);
-            item.itemName = name;
+            item.itemName = ResolveName(pair.Key);
             // Keep Localized collection empty so the cloned prefab's ItemAttributes.UpdateLocalization()
             // does not override our manual name.
             item.itemNameLocalized = null!;
-            item.description = desc;
+            item.description = ResolveDescription(pair.Key);
 
             if (Templates.TryGetValue(pair.Key, out GameObject? template) && template != null)
             {
